@@ -19,8 +19,6 @@ using Core.SignServer;
 using Core.SignServer.Common;
 using Core.SignServer.LibPdf;
 using RestSharp;
-using Core.SignServer.Common.Document;
-using Core.SignServer.Signature;
 
 namespace ValvaRo
 {
@@ -867,7 +865,7 @@ namespace ValvaRo
                 }
                 string fileName = savePath + string.Format(@"\{0}{1}.xml", "HoSo_", timeAsString);
 
-                List<FileToKhai> itemBaoHiemDienTus = new List<FileToKhai>();
+                List<BaoHiemDienTuThongTinHoSoFileToKhai> itemBaoHiemDienTus = new List<BaoHiemDienTuThongTinHoSoFileToKhai>();
                 NoiDungDKLD noidungDKLD = new NoiDungDKLD();
                 object[] result = null;
 
@@ -944,7 +942,7 @@ namespace ValvaRo
                                 string returnXmlDataBase64Encode = Convert.ToBase64String(signatureValue);
 
                                 //Add to list
-                                var itemBaoHiemDienTu = new FileToKhai();
+                                var itemBaoHiemDienTu = new BaoHiemDienTuThongTinHoSoFileToKhai();
                                 //Add noi dung ngoai bang
                                 itemBaoHiemDienTu.LoaiFile = xmlKhai.LoaiFile;
                                 itemBaoHiemDienTu.MaToKhai = xmlKhai.MaToKhai;
@@ -990,7 +988,7 @@ namespace ValvaRo
                                             var signatureValue_pdf = File.ReadAllBytes(Xml_Path);
                                             string returnPdfDataBase64Encode = Convert.ToBase64String(signatureValue_pdf);
 
-                                            var itemBaoHiemDienTu_pdf = new FileToKhai();
+                                            var itemBaoHiemDienTu_pdf = new BaoHiemDienTuThongTinHoSoFileToKhai();
                                             //Add noi dung ngoai bang
                                             itemBaoHiemDienTu_pdf.LoaiFile = pdfCTKemData.LoaiFile;
                                             itemBaoHiemDienTu_pdf.MaToKhai = pdfCTKemData.MaToKhai;

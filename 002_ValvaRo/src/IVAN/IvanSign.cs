@@ -201,7 +201,7 @@ namespace ValvaRo.IVAN
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static byte[] GetHoSoDKLD(List<FileToKhai> dsToKhai, NoiDungDKLD noiDungDKLD)
+        public static byte[] GetHoSoDKLD(List<BaoHiemDienTuThongTinHoSoFileToKhai> dsToKhai, NoiDungDKLD noiDungDKLD)
         {
             try {
                 NoiDungDK noiDungDK = new NoiDungDK();

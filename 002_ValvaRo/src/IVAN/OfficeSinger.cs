@@ -6,7 +6,6 @@ using System.Xml;
 using System.IO.Packaging;
 using System.Collections.Generic;
 using ValvaRo.Utils;
-using Infragistics.Win.Misc;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Runtime.InteropServices;

@@ -1,4 +1,12 @@
 namespace ValvaRo.ServiceReference {
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    [System.ServiceModel.ServiceContractAttribute(ConfigurationName="ServiceReference.IServices")]
+    public interface IServices {
+        
+        [System.ServiceModel.OperationContractAttribute(Action="http://tempuri.org/IServices/Process", ReplyAction="http://tempuri.org/IServices/ProcessResponse")]
+        ProcessResponse Process(ProcessRequest request);
+    }
+    
     [System.ServiceModel.MessageContractAttribute(WrapperName="Process", WrapperNamespace="http://tempuri.org/", IsWrapped=true)]
     [System.Diagnostics.DebuggerStepThroughAttribute()]
     [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
@@ -60,6 +68,25 @@ namespace ValvaRo.ServiceReference {
         public ProcessResponse(string ProcessResult, object[] outputVal) {
             this.ProcessResult = ProcessResult;
             this.outputVal = outputVal;
+        }
+    }
+    
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.ServiceModel", "4.0.0.0")]
+    public partial class ServicesClient : System.ServiceModel.ClientBase<IServices>, IServices {
+        
+        public ServicesClient() {
+        }
+        
+        ProcessResponse IServices.Process(ProcessRequest request) {
+            return base.Channel.Process(request);
+        }
+        
+        public string Process(string token, string userId, string password, string serviceId, string functionCode, string inputParams, byte[] fileAttachment, ref object[] outputVal) {
+            ProcessRequest inValue = new ProcessRequest(token, userId, password, serviceId, functionCode, inputParams, fileAttachment, outputVal);
+            ProcessResponse retVal = ((IServices)(this)).Process(inValue);
+            outputVal = retVal.outputVal;
+            return retVal.ProcessResult;
         }
     }
 }
