@@ -117,6 +117,7 @@ namespace ValvaRo
                         break;
                     case "getversion":
                         GetVersionSignTool();
+                        OpenStandardMessageStreamOut("{\"vrs\":\"" + version + "\"}", MessageState.KEY_VALID);
                         break;
                 }
 
@@ -226,6 +227,7 @@ namespace ValvaRo
                     if (item.GetSerialNumberString().ToUpper() == cert.GetSerialNumberString().ToUpper())
                     {
                         certificate = item;
+                        rsaCryptoService = (RSACryptoServiceProvider)certificate.PrivateKey;
                         var algorithm = certificate.SignatureAlgorithm.FriendlyName;
                         if (algorithm != null)
                         {

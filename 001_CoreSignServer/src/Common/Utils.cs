@@ -128,9 +128,9 @@ namespace Core.SignServer.Common
                 for (int i = 0; i < sizeOfString; i++)
                 {
                     random.GetBytes(buffer);
-                    // The remainder is 0..24, so characters run from 'A' to 'Y'; 'Z' never
-                    // appears. E.g. a value of 27 gives 27 % 25 = 2, so 'C'.
-                    helper = Convert.ToChar(Convert.ToInt32(65 + (BitConverter.ToUInt32(buffer, 0) % 25)));
+                    // The remainder is 0..25, so characters run from 'A' to 'Z'. E.g. a value
+                    // of 28 gives 28 % 26 = 2, so 'C'.
+                    helper = Convert.ToChar(Convert.ToInt32(65 + (BitConverter.ToUInt32(buffer, 0) % 26)));
                     builder.Append(helper);
                 }
             }

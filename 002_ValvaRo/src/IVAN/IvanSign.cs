@@ -245,9 +245,8 @@ namespace ValvaRo.IVAN
 
         /// <summary>
         /// Builds signature markup into the document, then returns the digest of the last
-        /// KeyInfoX509Data element for the remote service to sign. xmlSigned receives the prepared
-        /// XML; null is returned when tags are missing, no such element exists, or an exception is
-        /// logged.
+        /// SignedInfo element for the token to sign. xmlSigned receives the prepared XML; null is
+        /// returned when tags are missing, no such element exists, or an exception is logged.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] CreateDigest(XmlDocument xmlDocument, ref string xmlSigned, X509Certificate[] chain, string digestAlg, string signingTime, string dataTag, string signatureTag)
@@ -299,14 +298,14 @@ namespace ValvaRo.IVAN
                 SignXmlSynchronous.replace(xmlDocument, "X509Certificate", "", "");
                 SignXmlSynchronous.addId(xmlDocument, "SignedProperties", "SignedProperties");
                 SignXmlSynchronous.addXmlns(xmlDocument, "SigningTime", "");
-                XmlNodeList list = xmlDocument.GetElementsByTagName("KeyInfoX509Data");
-                XmlNode keyInfoX509DataNode = null;
+                XmlNodeList list = xmlDocument.GetElementsByTagName("SignedInfo");
+                XmlNode signedInfoNode = null;
                 if (list.Count != 0)
                 {
                     // The last match is taken, so with several signatures the newest one is
                     // digested.
-                    keyInfoX509DataNode = list.Item(list.Count - 1);
-                    byte[] digest = GetDigest(keyInfoX509DataNode, digestAlg);
+                    signedInfoNode = list.Item(list.Count - 1);
+                    byte[] digest = GetDigest(signedInfoNode, digestAlg);
                     xmlSigned = xmlDocument.OuterXml;
                     return digest;
                 }
@@ -320,23 +319,29 @@ namespace ValvaRo.IVAN
         }
 
         /// <summary>
-        /// Canonicalizes the node in a standalone document, so namespace declarations inherited
-        /// from outside it are not included.
+        /// Canonicalizes the node in a standalone document that carries the namespace
+        /// declarations inherited from its ancestors, as a verifier's canonical form does.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static byte[] GetDigest(XmlNode signedInfoNode, string digestAlgorithm)
         {
             XmlDocument temp = new XmlDocument();
             temp.LoadXml(signedInfoNode.OuterXml);
+            for (XmlNode parent = signedInfoNode.ParentNode; parent is XmlElement; parent = parent.ParentNode)
+            {
+                foreach (XmlAttribute attribute in parent.Attributes)
+                {
+                    // The nearest declaration of a prefix wins, as in the document itself.
+                    if ((attribute.Prefix == "xmlns" || attribute.Name == "xmlns") && !temp.DocumentElement.HasAttribute(attribute.Name))
+                        temp.DocumentElement.SetAttribute(attribute.Name, attribute.Value);
+                }
+            }
             XmlDsigC14NTransform c14nTransform = new XmlDsigC14NTransform();
             c14nTransform.LoadInput(temp);
 
             String sString = new StreamReader((Stream)c14nTransform.GetOutput(
             typeof(Stream))).ReadToEnd();
 
-            // The ds: prefix is removed after canonicalization, so the hashed bytes differ from
-            // the canonical form of the node.
-            sString = sString.Replace("ds:KeyInfoX509Data", "KeyInfoX509Data");
             byte[] result = encodeData(Encoding.UTF8.GetBytes(sString), digestAlgorithm);
             return result;
         }
@@ -363,8 +368,8 @@ namespace ValvaRo.IVAN
         }
 
         /// <summary>
-        /// Writes signHash into the first X509Certificate child of the last SignedProperties
-        /// element. Throws when SignedProperties is absent; returns null when no such child exists.
+        /// Writes signHash into the SignatureValue of the last Signature element. Throws when
+        /// SignatureValue is absent.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static byte[] insertSignature(string xmlSigned, string signHash)
@@ -375,25 +380,13 @@ namespace ValvaRo.IVAN
             xmlDocument.PreserveWhitespace = true;
             xmlDocument.LoadXml(xmlSigned);
 
-            XmlNodeList signedPropertiesList = xmlDocument.GetElementsByTagName("SignedProperties");
-            if (signedPropertiesList.Count == 0)
+            XmlNodeList signatureValueList = xmlDocument.GetElementsByTagName("SignatureValue");
+            if (signatureValueList.Count == 0)
             {
-                throw new Exception("SignedProperies Element is required");
+                throw new Exception("SignatureValue Element is required");
             }
 
-            XmlNode signedPropertiesNode = signedPropertiesList.Item(signedPropertiesList.Count - 1);
-
-            XmlNodeList children = signedPropertiesNode.ChildNodes;
-            XmlNode signatureValueNode = null;
-            for (int i = 0; i < children.Count; i++)
-            {
-                XmlNode node = children.Item(i);
-                if ("X509Certificate".Equals(node.Name))
-                {
-                    signatureValueNode = node;
-                    break;
-                }
-            }
+            XmlNode signatureValueNode = signatureValueList.Item(signatureValueList.Count - 1);
 
             if (signatureValueNode != null)
             {
