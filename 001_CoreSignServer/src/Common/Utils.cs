@@ -98,9 +98,9 @@ namespace Core.SignServer.Common
             xDocTemp.Load(path);
 
             // The template is a format string: {0} is the signature ID, {1} the hash algorithm,
-            // {2} the sign place ID. Literal braces in the template would have to be doubled.
+            // {2} the sign place ID, empty without one. Literal braces in the template are doubled.
             if (string.IsNullOrWhiteSpace(signPlaceId))
-                xDoc.LoadXml(string.Format(xDocTemp.OuterXml, signatureID, manifestHashAlgorithm));
+                xDoc.LoadXml(string.Format(xDocTemp.OuterXml, signatureID, manifestHashAlgorithm, string.Empty));
             else xDoc.LoadXml(string.Format(xDocTemp.OuterXml, signatureID, manifestHashAlgorithm, signPlaceId));
 
             DataObject officeObject = new DataObject();

@@ -90,21 +90,21 @@ namespace ValvaRo.IVAN
             bool result = false;
             var partsToSign = new List<Uri>();
             var relationshipToSign = new List<PackageRelationshipSelector>();
-            foreach (PackageRelationship relation in package.GetRelationshipsByType("http://schemas.microsoft.com/office/2006/relationships/settings"))
+            foreach (PackageRelationship relation in package.GetRelationshipsByType("http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument"))
             {
                 AddSignableItems(relation, partsToSign, relationshipToSign);
             }
             var signatureManager = new PackageDigitalSignatureManager(package);
 
             signatureManager.CertificateOption = CertificateEmbeddingOption.InSignaturePart;
-            signatureManager.TimeFormat = "SignDate";
+            signatureManager.TimeFormat = "YYYY-MM-DDThh:mm:ss.sTZD";
 
             string signatureId = "idPackageSignature";
             string manifestHashAlgorithm = CONST.ALGO_ID_DIGEST_SHA256;
 
             DataObject serverObject = CreateOfficeObject(signatureId, manifestHashAlgorithm);
 
-            Reference reference = new Reference("idPackageObject");
+            Reference reference = new Reference("#idOfficeObject");
 
             // Sign and save
             signatureManager.Sign(partsToSign, cert, relationshipToSign, signatureId, new[] { serverObject }, new[] { reference });
