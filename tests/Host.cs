@@ -15,6 +15,7 @@ using Newtonsoft.Json;
 static class Host
 {
     public static readonly string Folder = AppDomain.CurrentDomain.BaseDirectory;
+    public static readonly string Root = Path.GetFullPath(Path.Combine(Folder, "..", "..", "..", ".."));
     // The test certificate; README's setup puts it with its key into CurrentUser\My.
     public static readonly X509Certificate2 Certificate = new X509Certificate2(Path.Combine(Folder, "data", "test.cer"));
     public static readonly string CertBase64 = Convert.ToBase64String(Certificate.RawData);

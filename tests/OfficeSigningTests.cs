@@ -15,7 +15,7 @@ public class OfficeSigningTests
     const string OfficeDocument = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument";
 
     /// <summary>A small .docx: one document part that the package's officeDocument relationship reaches.</summary>
-    static string MakeDocx()
+    internal static string MakeDocx()
     {
         string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".docx");
         using (Package package = Package.Open(path, FileMode.Create))
@@ -30,7 +30,7 @@ public class OfficeSigningTests
     }
 
     /// <summary>The package's signature: it must verify and its manifest cover the document part.</summary>
-    static XmlDocument VerifiedSignature(string path)
+    internal static XmlDocument VerifiedSignature(string path)
     {
         using (Package package = Package.Open(path, FileMode.Open, FileAccess.Read))
         {
@@ -81,7 +81,7 @@ public class OfficeSigningTests
     public void OfficeServerSigningSignsInsideTheAspNetHostOfTheExample(string signPlaceId)
     {
         string path = MakeDocx();
-        string example = Path.Combine(Host.Folder, "..", "..", "..", "..", "examples", "OfficeSigning", "bin", "Debug", "net48", "OfficeSigning.exe");
+        string example = Path.Combine(Host.Root, "examples", "OfficeSigning", "bin", "Debug", "net48", "OfficeSigning.exe");
         Process process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" My {2} {3}", example, path, Host.Certificate.SerialNumber, signPlaceId)) { UseShellExecute = false });
         process.WaitForExit();
 

@@ -35,6 +35,7 @@ namespace Core.SignServer.LibPdf
 
             PdfSignatureAppearance appearance = stamper.SignatureAppearance;
             appearance.SetVisibleSignature(new Rectangle(36, 36, 276, 106), 1, null);
+            appearance.Acro6Layers = true;
             appearance.SignDate = DateTime.Now;
             appearance.SetCrypto(null, chain, null, null);
             appearance.Layer2Text = string.Format("{0}\nMST: {1}\n{2:dd/MM/yyyy HH:mm:ss}", tenCongTy, maSoThue, appearance.SignDate);
