@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using iTextSharp.text.pdf;
@@ -79,14 +78,6 @@ public class DossierTests : IDisposable
         return JsonConvert.SerializeObject(Host.Message("xmlpdf", new[] { Item("Xml", Api(declarationFile, "TK1-TS")), Item("Pdf", Api("chungtu.pdf", "CT01")), Item("Office", Api("giaychungnhan.docx", "CT02")), Item("Node", node) }));
     }
 
-    static void AssertVerifies(XmlDocument document)
-    {
-        SignedXml signedXml = new SignedXml(document);
-        XmlNodeList signatures = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
-        signedXml.LoadXml((XmlElement)signatures[signatures.Count - 1]);
-        Assert.True(signedXml.CheckSignature(Host.Certificate, true));
-    }
-
     /// <summary>The newest saved dossier, checked, with its files by extension.</summary>
     static Dictionary<string, byte[]> SavedDossierFiles(string root)
     {
@@ -94,7 +85,7 @@ public class DossierTests : IDisposable
         XmlDocument dossier = new XmlDocument { PreserveWhitespace = true };
         dossier.Load(new DirectoryInfo(folder).GetFiles("HoSo_*.xml").OrderBy(f => f.LastWriteTimeUtc).Last().FullName);
         Assert.Equal(root, dossier.DocumentElement.Name);
-        AssertVerifies(dossier);
+        Host.AssertVerifies(dossier);
         return dossier.GetElementsByTagName("FileToKhai").Cast<XmlElement>().ToDictionary(
             f => Path.GetExtension(f["TenFile"].InnerText), f => Convert.FromBase64String(f["NoiDungFile"].InnerText));
     }
@@ -103,7 +94,7 @@ public class DossierTests : IDisposable
     {
         XmlDocument document = new XmlDocument { PreserveWhitespace = true };
         document.LoadXml(Encoding.UTF8.GetString(declaration));
-        AssertVerifies(document);
+        Host.AssertVerifies(document);
     }
 
     static void AssertSignedPdf(byte[] pdf)

@@ -4,9 +4,12 @@ using System.Diagnostics;
 using System.IO;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml;
 using Newtonsoft.Json;
+using Xunit;
 
 /// <summary>
 /// Runs ValvaRo.exe as the browser does: framed JSON messages on its standard input, each framed
@@ -77,6 +80,15 @@ static class Host
     public static bool Verifies(byte[] hash, string signature)
     {
         return Certificate.GetRSAPublicKey().VerifyHash(hash, Convert.FromBase64String(signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    }
+
+    /// <summary>The document's last XML signature verifies with the test certificate.</summary>
+    public static void AssertVerifies(XmlDocument document)
+    {
+        XmlNodeList signatures = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
+        SignedXml signedXml = new SignedXml(document);
+        signedXml.LoadXml((XmlElement)signatures[signatures.Count - 1]);
+        Assert.True(signedXml.CheckSignature(Certificate, true));
     }
 
     public static byte[] Sha256(string text)

@@ -4,7 +4,6 @@ using System.IO;
 using System.IO.Packaging;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using ValvaRo.IVAN;
@@ -39,9 +38,7 @@ public class OfficeSigningTests
             XmlDocument document = new XmlDocument { PreserveWhitespace = true };
             using (Stream stream = package.GetPart(PackUriHelper.ResolvePartUri(origin.TargetUri, signature.TargetUri)).GetStream(FileMode.Open, FileAccess.Read))
                 document.Load(stream);
-            SignedXml signedXml = new SignedXml(document);
-            signedXml.LoadXml(document.DocumentElement);
-            Assert.True(signedXml.CheckSignature(Host.Certificate, true));
+            Host.AssertVerifies(document);
             Assert.Contains(document.GetElementsByTagName("Manifest")[0].ChildNodes.Cast<XmlElement>(), r => r.GetAttribute("URI").StartsWith("/word/document.xml?ContentType="));
             return document;
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Xml;
 using Core.SignServer.Common;
@@ -24,11 +23,8 @@ public class TokenSigningTests
         byte[] signed = CompressFile.Decompressbyte(Convert.FromBase64String(Host.SignList(reply).Single()));
         XmlDocument document = new XmlDocument { PreserveWhitespace = true };
         document.LoadXml(Encoding.UTF8.GetString(signed));
-        XmlElement signatureNode = (XmlElement)document.GetElementsByTagName("Signature")[0];
-        Assert.Equal("CKyDTu", signatureNode.ParentNode.Name);
-        SignedXml signedXml = new SignedXml(document);
-        signedXml.LoadXml(signatureNode);
-        Assert.True(signedXml.CheckSignature(Host.Certificate, true));
+        Assert.Equal("CKyDTu", document.GetElementsByTagName("Signature")[0].ParentNode.Name);
+        Host.AssertVerifies(document);
         string folder = Path.Combine(Host.Folder, "HoSoGiaoDich", "ToKhai", DateTime.Now.ToString("ddMMyyyy"));
         Assert.Contains(Directory.GetFiles(folder), file => File.ReadAllBytes(file).SequenceEqual(signed));
     }
