@@ -146,11 +146,9 @@ namespace ValvaRo.IVAN
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool CheckSignature(SignedXml signedXml, String serial)
         {
-            if (string.IsNullOrEmpty(serial))
-            {
-                return signedXml.CheckSignature();
-            }
-            string expected = serial.Replace(" ", "");
+            // Only a certificate carried in KeyInfo that chains to a trusted root is accepted;
+            // without a serial the first one is taken, a bare key value never is.
+            string expected = string.IsNullOrEmpty(serial) ? null : serial.Replace(" ", "");
             foreach (KeyInfoClause clause in signedXml.KeyInfo)
             {
                 KeyInfoX509Data x509Data = clause as KeyInfoX509Data;
@@ -158,9 +156,9 @@ namespace ValvaRo.IVAN
                 foreach (object item in x509Data.Certificates)
                 {
                     X509Certificate2 cert = item as X509Certificate2;
-                    if (cert != null && string.Equals(cert.SerialNumber, expected, StringComparison.OrdinalIgnoreCase))
+                    if (cert != null && (expected == null || string.Equals(cert.SerialNumber, expected, StringComparison.OrdinalIgnoreCase)))
                     {
-                        return signedXml.CheckSignature(cert, true);
+                        return signedXml.CheckSignature(cert, false);
                     }
                 }
             }
