@@ -69,13 +69,19 @@ public class DossierTests : IDisposable
 
     static object Api(string file, string code)
     {
-        return new { BaseUrl = "http://127.0.0.1:" + ApiPort + "/", Resource = "api/tai-lieu", Token = "token-1", DuongDan = file, NodeSign = "CKy_Dvi", MaToKhai = code, TenToKhai = "Tờ khai " + code, LoaiFile = Path.GetExtension(file), MaSoThue = "0101234567", TenCongTy = "Cong ty Thu Nghiem" };
+        return new { BaseUrl = "http://127.0.0.1:" + ApiPort + "/", Resource = "api/tai-lieu", Token = "token-1", DuongDan = file, NodeSign = "CKy_Dvi", MaToKhai = code, TenToKhai = "Tờ khai " + code, LoaiFile = Path.GetExtension(file).TrimStart('.'), MaSoThue = "0101234567", TenCongTy = "Cong ty Thu Nghiem" };
     }
 
     static string XmlPdfMessage(string declarationFile)
     {
+        return XmlPdfMessage(Item("Xml", Api(declarationFile, "TK1-TS")), Item("Pdf", Api("chungtu.pdf", "CT01")), Item("Office", Api("giaychungnhan.docx", "CT02")));
+    }
+
+    /// <summary>The xmlpdf message with these items and the organisation's Node item.</summary>
+    static string XmlPdfMessage(params string[] items)
+    {
         object node = new { key = "K1", username = "dv01", password = "pw", ten_to_chuc = "Công ty Thử Nghiệm", ma_don_vi = "TA0001", tax_code = "0101234567", ma_thu_tuc = "600", ten_thu_tuc = "Đăng ký tham gia", so_luong_file = "3", node_ky = "CKy_Dvi", node_start = "Hoso" };
-        return JsonConvert.SerializeObject(Host.Message("xmlpdf", new[] { Item("Xml", Api(declarationFile, "TK1-TS")), Item("Pdf", Api("chungtu.pdf", "CT01")), Item("Office", Api("giaychungnhan.docx", "CT02")), Item("Node", node) }));
+        return JsonConvert.SerializeObject(Host.Message("xmlpdf", items.Concat(new[] { Item("Node", node) })));
     }
 
     /// <summary>The newest saved dossier, checked, with its files by extension.</summary>
@@ -109,12 +115,12 @@ public class DossierTests : IDisposable
         string reply = RunWithGateway(XmlPdfMessage("tokhai.xml"));
 
         Assert.Contains("\"result\": 1", reply);
-        Assert.Matches("Đã tiếp nhận hồ sơ Hoso: mã chức năng BHXH, thủ tục 600, tệp [^,]*_TK1-TS.xml, ChungTu_[^,]*.pdf, ChungTu_[^,]*.Office", reply);
+        Assert.Matches("Đã tiếp nhận hồ sơ Hoso: mã chức năng BHXH, thủ tục 600, tệp [^,]*_TK1-TS.xml, ChungTu_[^,]*.pdf, ChungTu_[^,]*\\.docx", reply);
         Dictionary<string, byte[]> files = SavedDossierFiles("Hoso");
         AssertSignedDeclaration(files[".xml"]);
         AssertSignedPdf(files[".pdf"]);
         string office = Path.GetTempFileName();
-        File.WriteAllBytes(office, files[".Office"]);
+        File.WriteAllBytes(office, files[".docx"]);
         OfficeSigningTests.VerifiedSignature(office);
     }
 
@@ -139,6 +145,17 @@ public class DossierTests : IDisposable
 
         Assert.Contains("\"result\": 0", reply);
         Assert.Contains("Lỗi kết nối! Hồ sơ lỗi", reply);
+    }
+
+    [Fact]
+    public void AnswersAnErrorForADeclarationItCannotSign()
+    {
+        // The second declaration names no node for its signature, so it cannot be signed.
+        object withoutNode = new { BaseUrl = "http://127.0.0.1:" + ApiPort + "/", Resource = "api/tai-lieu", Token = "token-1", DuongDan = "tokhai.xml", MaToKhai = "TK2", LoaiFile = "xml" };
+        string reply = Host.Run(XmlPdfMessage(Item("Xml", Api("tokhai.xml", "TK1-TS")), Item("Xml", withoutNode))).Single();
+
+        Assert.Contains("\"result\": 0", reply);
+        Assert.Contains("Không thể tạo chữ ký số!", reply);
     }
 
     [Fact]

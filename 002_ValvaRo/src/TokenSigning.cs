@@ -231,13 +231,13 @@ namespace ValvaRo
                         var algorithm = certificate.SignatureAlgorithm.FriendlyName;
                         if (algorithm != null)
                         {
-                            if (algorithm.Contains(CONST.HASH_ALGORITHM_SHA256))
+                            if (algorithm.Contains(CONST.HASH_ALGORITHM_SHA1))
                             {
-                                _hashAlgorithmName = CONST.HASH_ALGORITHM_SHA256;
+                                _hashAlgorithmName = CONST.HASH_ALGORITHM_SHA1;
                             }
                             else
                             {
-                                _hashAlgorithmName = CONST.HASH_ALGORITHM_SHA1;
+                                _hashAlgorithmName = CONST.HASH_ALGORITHM_SHA256;
                             }
                         }
                         break;
@@ -534,6 +534,7 @@ namespace ValvaRo
 
                                 string signatureNodeXml = string.Empty;
                                 byte[] signatureXml = null;
+                                signatureValue = null;
 
                                 try
                                 {
@@ -683,9 +684,9 @@ namespace ValvaRo
                             break;
 
                         case "Office":
-                            Xml_Path = savePath + string.Format(@"{0}{1}{2}.{3}", "ChungTu_", timeAsString, Guid.NewGuid().ToString(), strSplit[0]);
                             ChungTuDinhKem officeCTKemData = new ChungTuDinhKem();
                             officeCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
+                            Xml_Path = savePath + string.Format(@"{0}{1}{2}.{3}", "ChungTu_", timeAsString, Guid.NewGuid().ToString(), officeCTKemData.LoaiFile);
 
                             var dataApi_Office = RestSharpAPI.CallAPIUsingRestSharp(officeCTKemData.BaseUrl, officeCTKemData.Resource, officeCTKemData.Token, officeCTKemData.DuongDan, Method.POST);
                             if (!string.IsNullOrEmpty(dataApi_Office))
@@ -800,7 +801,7 @@ namespace ValvaRo
                         signatureValue = global::ValvaRo.IVAN.IvanSign.insertSignature(ID, Convert.ToBase64String(signature));
                     }
 
-                    if (signedHash == null || signatureValue == null)
+                    if (signatureValue == null)
                     {
                         ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                         OpenErrorStandardStreamOut("Không thể tạo chữ ký số! Vui lòng kiểm tra lại", MessageState.KEY_INVALID);
