@@ -83,7 +83,7 @@ namespace ValvaRo.IVAN
                 SigningTime = document.CreateElement("SigningTime");
                 SigningTime.SetAttribute("Id", sigIdProperty);
                 DataObject dataObject = new DataObject();
-                XmlElement t = document.CreateElement("SigningTime", "https://www.w3.org/2000/09/xmldsig#");
+                XmlElement t = document.CreateElement("SigningTime", CONST.OID_XMLDSIG);
                 // Universal time in sortable form, for example 2024-01-02T03:04:05, with no zone
                 // suffix.
                 t.InnerText = DateTime.Now.ToUniversalTime().ToString("s");

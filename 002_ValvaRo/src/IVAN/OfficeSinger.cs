@@ -71,7 +71,8 @@ namespace ValvaRo.IVAN
             } finally
             {
                 timerCounter.Enabled = false;
-                time2.AddMilliseconds((double)count);
+                timerCounter.Dispose();
+                time2 = time2.AddMilliseconds((double)count);
                 signedTime.Year = (ushort)time2.Year;
                 signedTime.Month = (ushort)time2.Month;
                 signedTime.DayOfWeek = (ushort)time2.DayOfWeek;
