@@ -15,12 +15,14 @@ namespace Core.SignServer.Common
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SaveToDisk(string path)
         {
-            // FileMode.Create overwrites an existing file; a null Content throws before anything
-            // is written.
-            FileStream fileStream = new FileStream(path, FileMode.Create);
-            fileStream.Write(this.Content, 0, this.Content.Length);
-            fileStream.Flush();
-            fileStream.Close();
+            // FileMode.Create empties an existing file when it opens it, so a null Content throws
+            // after that; the stream is closed whether or not the write succeeds.
+            using (FileStream fileStream = new FileStream(path, FileMode.Create))
+            {
+                fileStream.Write(this.Content, 0, this.Content.Length);
+                fileStream.Flush();
+                fileStream.Close();
+            }
         }
 
     }

@@ -145,14 +145,16 @@ namespace Core.SignServer.Common
         {
             byte[] fileBuffer = null;
 
-            FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            BinaryReader reader = new BinaryReader(fs);
-            System.IO.FileInfo fileInfo = new System.IO.FileInfo(fileName);
-            long fileSize = fileInfo.Length;
-            fileBuffer = reader.ReadBytes((int)fileSize);
+            using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+            using (BinaryReader reader = new BinaryReader(fs))
+            {
+                System.IO.FileInfo fileInfo = new System.IO.FileInfo(fileName);
+                long fileSize = fileInfo.Length;
+                fileBuffer = reader.ReadBytes((int)fileSize);
 
-            fs.Close();
-            reader.Close();
+                fs.Close();
+                reader.Close();
+            }
 
 
             return fileBuffer;
