@@ -220,6 +220,9 @@ namespace ValvaRo
 
             X509Store storex = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             storex.Open(OpenFlags.ReadOnly);
+            // Chứng thư số không có trong kho thì không ký bằng khóa của lần trước
+            certificate = null;
+            rsaCryptoService = null;
             try
             {
                 foreach (X509Certificate2 item in storex.Certificates)
@@ -360,7 +363,8 @@ namespace ValvaRo
                             XmlDocumentInput.LoadXml(xmlData);
                             XmlDocumentInput.PreserveWhitespace = true;
                             msgSmartCA = global::ValvaRo.IVAN.IvanSign.Sign_Enveloped_BH(XmlDocumentInput, ref signatuNode, certificate, part[2], "", "", part[1]);
-                            signatureValue = Encoding.UTF8.GetBytes(signatuNode);
+                            if (string.IsNullOrEmpty(msgSmartCA))
+                                signatureValue = Encoding.UTF8.GetBytes(signatuNode);
                         }
                         catch (Exception exc)
                         {
@@ -572,7 +576,8 @@ namespace ValvaRo
                                         XmlDocumentInput.LoadXml(xmlData);
                                         XmlDocumentInput.PreserveWhitespace = true;
                                         msgSmartCA = global::ValvaRo.IVAN.IvanSign.Sign_Enveloped_BH(XmlDocumentInput, ref signatureNodeXml, certificate, xmlKhai.NodeSign, "", "", xmlKhai.MaToKhai);
-                                        signatureValue = Encoding.UTF8.GetBytes(signatureNodeXml);
+                                        if (string.IsNullOrEmpty(msgSmartCA))
+                                            signatureValue = Encoding.UTF8.GetBytes(signatureNodeXml);
                                     }
                                     catch (Exception exc)
                                     {
@@ -788,7 +793,8 @@ namespace ValvaRo
                             XmlDocumentInput_2.PreserveWhitespace = true;
 
                             msgSmartCA = global::ValvaRo.IVAN.IvanSign.Sign_Enveloped_BH(XmlDocumentInput_2, ref signatuNode, certificate, ttToChuc.node_ky, "", "", ttToChuc.node_start);
-                            signatureValue = Encoding.UTF8.GetBytes(signatuNode);
+                            if (string.IsNullOrEmpty(msgSmartCA))
+                                signatureValue = Encoding.UTF8.GetBytes(signatuNode);
                         }
                         catch (Exception exc)
                         {
