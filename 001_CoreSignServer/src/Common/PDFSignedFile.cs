@@ -21,7 +21,6 @@ namespace Core.SignServer.Common
             {
                 fileStream.Write(this.Content, 0, this.Content.Length);
                 fileStream.Flush();
-                fileStream.Close();
             }
         }
 

@@ -151,9 +151,6 @@ namespace Core.SignServer.Common
                 System.IO.FileInfo fileInfo = new System.IO.FileInfo(fileName);
                 long fileSize = fileInfo.Length;
                 fileBuffer = reader.ReadBytes((int)fileSize);
-
-                fs.Close();
-                reader.Close();
             }
 
 
