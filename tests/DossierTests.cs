@@ -67,9 +67,9 @@ public class DossierTests : IDisposable
         return kind + "`" + Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(content)));
     }
 
-    static object Api(string file, string code)
+    static object Api(string file, string code, string nodeSign = "CKy_Dvi")
     {
-        return new { BaseUrl = "http://127.0.0.1:" + ApiPort + "/", Resource = "api/tai-lieu", Token = "token-1", DuongDan = file, NodeSign = "CKy_Dvi", MaToKhai = code, TenToKhai = "Tờ khai " + code, LoaiFile = Path.GetExtension(file).TrimStart('.'), MaSoThue = "0101234567", TenCongTy = "Cong ty Thu Nghiem" };
+        return new { BaseUrl = "http://127.0.0.1:" + ApiPort + "/", Resource = "api/tai-lieu", Token = "token-1", DuongDan = file, NodeSign = nodeSign, MaToKhai = code, TenToKhai = "Tờ khai " + code, LoaiFile = Path.GetExtension(file).TrimStart('.'), MaSoThue = "0101234567", TenCongTy = "Cong ty Thu Nghiem" };
     }
 
     static string XmlPdfMessage(string declarationFile)
@@ -151,8 +151,7 @@ public class DossierTests : IDisposable
     public void AnswersAnErrorForADeclarationItCannotSign()
     {
         // The second declaration names no node for its signature, so it cannot be signed.
-        object withoutNode = new { BaseUrl = "http://127.0.0.1:" + ApiPort + "/", Resource = "api/tai-lieu", Token = "token-1", DuongDan = "tokhai.xml", MaToKhai = "TK2", LoaiFile = "xml" };
-        string reply = Host.Run(XmlPdfMessage(Item("Xml", Api("tokhai.xml", "TK1-TS")), Item("Xml", withoutNode))).Single();
+        string reply = Host.Run(XmlPdfMessage(Item("Xml", Api("tokhai.xml", "TK1-TS")), Item("Xml", Api("tokhai.xml", "TK2", null)))).Single();
 
         Assert.Contains("\"result\": 0", reply);
         Assert.Contains("Không thể tạo chữ ký số!", reply);

@@ -65,9 +65,9 @@ static class Host
         return offset == buffer.Length;
     }
 
-    public static object Message(string command, object hashes)
+    public static object Message(string command, object hashes, string certBase64 = null)
     {
-        return new { messageFromChrome = "ValvaRo", nonce = "n-1", command = command, data = CertBase64, dataHashListBase64 = hashes };
+        return new { messageFromChrome = "ValvaRo", nonce = "n-1", command = command, data = certBase64 ?? CertBase64, dataHashListBase64 = hashes };
     }
 
     /// <summary>The items of a reply's returnSignValueList.</summary>

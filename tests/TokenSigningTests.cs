@@ -85,11 +85,10 @@ public class TokenSigningTests
     public void SignsNothingForACertificateNotInTheStore()
     {
         string other = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(Host.Folder, "data", "other.cer")));
-        Func<string, object, object> message = (command, hashes) => new { messageFromChrome = "ValvaRo", nonce = "n-2", command = command, data = other, dataHashListBase64 = hashes };
         string[] hash = { Convert.ToBase64String(Host.Sha256("trang 1")) };
         string[] declaration = { Convert.ToBase64String(CompressFile.Compressbyte(Encoding.UTF8.GetBytes(Declaration))) + "`HSoThueDTu`CKyDTu" };
         // First a hash signed with the store's certificate, in the same session
-        List<string> replies = Host.Run(Host.Message("certbase64hashpdf", hash), message("certbase64hashpdf", hash), message("certbase64", declaration));
+        List<string> replies = Host.Run(Host.Message("certbase64hashpdf", hash), Host.Message("certbase64hashpdf", hash, other), Host.Message("certbase64", declaration, other));
 
         Assert.Contains("\"result\": 1", replies[0]);
         Assert.Contains("\"result\": 0", replies[1]);
