@@ -12,7 +12,7 @@ import subprocess
 import sys
 
 here = os.path.dirname(os.path.abspath(__file__))
-exe = os.environ.get("VALVARO_EXE", os.path.join(here, "..", "002_ValvaRo", "bin", "Debug", "net48", "ValvaRo.exe"))
+exe = os.environ.get("VALVARO_EXE", os.path.join(here, "..", "ValvaRo", "bin", "Debug", "net48", "ValvaRo.exe"))
 message = (sys.argv[1] if len(sys.argv) > 1 else sys.stdin.read()).encode("utf-8")
 env = dict(os.environ, MONO_IOMAP="all")
 out = subprocess.run(["mono", exe], input=struct.pack("<I", len(message)) + message,
