@@ -305,14 +305,14 @@ namespace ValvaRo
                     string[] part = strJtoken.Split('`');
 
                     XmlDocument XmlDocumentInput = new XmlDocument { PreserveWhitespace = false };
-                    string xmlData = Encoding.UTF8.GetString(Utils.CompressFile.Decompressbyte(Convert.FromBase64String(part[0])));
+                    string xmlData = Encoding.UTF8.GetString(CompressFile.Decompressbyte(Convert.FromBase64String(part[0])));
                     XmlDocumentInput.LoadXml(xmlData);
                     XmlDocumentInput.PreserveWhitespace = true;
 
                     string ID = string.Empty;
                     string SigningTime = null;
 
-                    X509Certificate xCert = global::ValvaRo.IVAN.IvanSign.GetX509Cert(certBase64);
+                    X509Certificate xCert = IvanSign.GetX509Cert(certBase64);
                     X509Certificate[] certificateChain = new X509Certificate[] { xCert };
 
                     byte[] signedHash = null;
@@ -330,7 +330,7 @@ namespace ValvaRo
                     try
                     {
 
-                        signedHash = global::ValvaRo.IVAN.IvanSign.CreateDigest(
+                        signedHash = IvanSign.CreateDigest(
                         XmlDocumentInput,
                         ref ID,
                         certificateChain,
@@ -362,24 +362,24 @@ namespace ValvaRo
                             XmlDocumentInput = new XmlDocument { PreserveWhitespace = false };
                             XmlDocumentInput.LoadXml(xmlData);
                             XmlDocumentInput.PreserveWhitespace = true;
-                            msgSmartCA = global::ValvaRo.IVAN.IvanSign.Sign_Enveloped_BH(XmlDocumentInput, ref signatuNode, certificate, part[2], "", "", part[1]);
+                            msgSmartCA = IvanSign.Sign_Enveloped_BH(XmlDocumentInput, ref signatuNode, certificate, part[2], "", "", part[1]);
                             if (string.IsNullOrEmpty(msgSmartCA))
                                 signatureValue = Encoding.UTF8.GetBytes(signatuNode);
                         }
                         catch (Exception exc)
                         {
-                            ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                            ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                         }
                     }
 
                     if (signature != null)
                     {
-                        signatureValue = global::ValvaRo.IVAN.IvanSign.insertSignature(ID, Convert.ToBase64String(signature));
+                        signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signature));
                     }
 
                     if (signatureValue == null)
                     {
-                        ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                        ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                         OpenErrorStandardStreamOut("Không thể tạo chữ ký số! Vui lòng kiểm tra lại", MessageState.KEY_INVALID);
                         return;
                     }
@@ -431,7 +431,7 @@ namespace ValvaRo
             catch (Exception exc)
             {
 
-                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                 OpenErrorStandardStreamOut("Lỗi: Cấu trúc dữ liệu không hợp lệ", MessageState.KEY_INVALID);
             }
         }
@@ -469,7 +469,7 @@ namespace ValvaRo
             catch (Exception exc)
             {
 
-                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                 OpenErrorStandardStreamOut("Lỗi: Cấu trúc dữ liệu không hợp lệ", MessageState.KEY_INVALID);
             }
         }
@@ -503,7 +503,7 @@ namespace ValvaRo
                 string ID = string.Empty;
                 string SigningTime = null;
 
-                X509Certificate xCert = global::ValvaRo.IVAN.IvanSign.GetX509Cert(certBase64);
+                X509Certificate xCert = IvanSign.GetX509Cert(certBase64);
                 X509Certificate[] certificateChain = new X509Certificate[] { xCert };
 
                 byte[] signedHash = null;
@@ -543,7 +543,7 @@ namespace ValvaRo
                                 try
                                 {
 
-                                    signedHash = global::ValvaRo.IVAN.IvanSign.CreateDigest(
+                                    signedHash = IvanSign.CreateDigest(
                                     XmlDocumentInput,
                                     ref ID,
                                     certificateChain,
@@ -575,24 +575,24 @@ namespace ValvaRo
                                         XmlDocumentInput = new XmlDocument { PreserveWhitespace = false };
                                         XmlDocumentInput.LoadXml(xmlData);
                                         XmlDocumentInput.PreserveWhitespace = true;
-                                        msgSmartCA = global::ValvaRo.IVAN.IvanSign.Sign_Enveloped_BH(XmlDocumentInput, ref signatureNodeXml, certificate, xmlKhai.NodeSign, "", "", xmlKhai.MaToKhai);
+                                        msgSmartCA = IvanSign.Sign_Enveloped_BH(XmlDocumentInput, ref signatureNodeXml, certificate, xmlKhai.NodeSign, "", "", xmlKhai.MaToKhai);
                                         if (string.IsNullOrEmpty(msgSmartCA))
                                             signatureValue = Encoding.UTF8.GetBytes(signatureNodeXml);
                                     }
                                     catch (Exception exc)
                                     {
-                                        ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                                        ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                                     }
                                 }
 
                                 if (signatureXml != null)
                                 {
-                                    signatureValue = global::ValvaRo.IVAN.IvanSign.insertSignature(ID, Convert.ToBase64String(signatureXml));
+                                    signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signatureXml));
                                 }
 
                                 if (signatureValue == null)
                                 {
-                                    ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                                    ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                                     OpenErrorStandardStreamOut("Không thể tạo chữ ký số! Vui lòng kiểm tra lại", MessageState.KEY_INVALID);
                                     return;
                                 }
@@ -615,7 +615,7 @@ namespace ValvaRo
                             }
                             else
                             {
-                                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Callback API không thành công", "", "Quoc Bao Add code Start", "");
+                                ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Callback API không thành công", "", "Quoc Bao Add code Start", "");
                                 OpenErrorStandardStreamOut("Lỗi kết nối! Hồ sơ lỗi", MessageState.KEY_INVALID);
                                 return;
                             }
@@ -659,21 +659,21 @@ namespace ValvaRo
                                         }
                                         else
                                         {
-                                            ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số xml pdf! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                                            ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số xml pdf! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                                             OpenErrorStandardStreamOut("Lỗi: Biên bản đầu ký ký điện tử không thành công", MessageState.KEY_INVALID);
                                             return;
                                         }
                                     }
                                     else
                                     {
-                                        ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số xml pdf 2! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                                        ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số xml pdf 2! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                                         OpenErrorStandardStreamOut("Lỗi: Hệ thống lỗi khi ký, vui lòng thử lại", MessageState.KEY_INVALID);
                                         return;
                                     }
                                 }
                                 else
                                 {
-                                    ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số xml pdf 3! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                                    ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số xml pdf 3! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                                     OpenErrorStandardStreamOut("Lỗi: Hệ thống lỗi khi ký, vui lòng thử lại", MessageState.KEY_INVALID);
                                     return;
                                 }
@@ -681,7 +681,7 @@ namespace ValvaRo
                             }
                             catch (Exception exc)
                             {
-                                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                                 OpenErrorStandardStreamOut("Lỗi: Biên bản đầu ký ký điện tử không thành công", MessageState.KEY_INVALID);
                                 return;
                             }
@@ -720,14 +720,14 @@ namespace ValvaRo
                                 }
                                 else
                                 {
-                                    ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số Office! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                                    ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số Office! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                                     OpenErrorStandardStreamOut("Lỗi: Giấy chứng nhận bảo hiểm ký điện tử không thành công", MessageState.KEY_INVALID);
                                     return;
                                 }
                             }
                             else
                             {
-                                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số Office 2! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                                ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số Office 2! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                                 OpenErrorStandardStreamOut("Lỗi kết nối! Hồ sơ lỗi", MessageState.KEY_INVALID);
                                 return;
                             }
@@ -758,7 +758,7 @@ namespace ValvaRo
 
                     try
                     {
-                        signedHash = global::ValvaRo.IVAN.IvanSign.CreateDigest(
+                        signedHash = IvanSign.CreateDigest(
                         XmlDocumentInput_2,
                         ref ID,
                         certificateChain,
@@ -792,24 +792,24 @@ namespace ValvaRo
                             XmlDocumentInput_2.LoadXml(Encoding.UTF8.GetString(contentOfDossier));
                             XmlDocumentInput_2.PreserveWhitespace = true;
 
-                            msgSmartCA = global::ValvaRo.IVAN.IvanSign.Sign_Enveloped_BH(XmlDocumentInput_2, ref signatuNode, certificate, ttToChuc.node_ky, "", "", ttToChuc.node_start);
+                            msgSmartCA = IvanSign.Sign_Enveloped_BH(XmlDocumentInput_2, ref signatuNode, certificate, ttToChuc.node_ky, "", "", ttToChuc.node_start);
                             if (string.IsNullOrEmpty(msgSmartCA))
                                 signatureValue = Encoding.UTF8.GetBytes(signatuNode);
                         }
                         catch (Exception exc)
                         {
-                            ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                            ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                         }
                     }
 
                     if (signature != null)
                     {
-                        signatureValue = global::ValvaRo.IVAN.IvanSign.insertSignature(ID, Convert.ToBase64String(signature));
+                        signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signature));
                     }
 
                     if (signatureValue == null)
                     {
-                        ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                        ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                         OpenErrorStandardStreamOut("Không thể tạo chữ ký số! Vui lòng kiểm tra lại", MessageState.KEY_INVALID);
                         return;
                     }
@@ -822,11 +822,11 @@ namespace ValvaRo
                     //Gui di
                     try
                     {
-                        client.Process("APP_ID_PLACEHOLDER", ttToChuc.username, ttToChuc.password, "ELK", "BHXH", strMessage, global::ValvaRo.Utils.CompressFile.Compressbyte(signatureValue), ref result);
+                        client.Process("APP_ID_PLACEHOLDER", ttToChuc.username, ttToChuc.password, "ELK", "BHXH", strMessage, CompressFile.Compressbyte(signatureValue), ref result);
                     }
                     catch (Exception exc)
                     {
-                        ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                        ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                         OpenErrorStandardStreamOut("Lỗi: Gửi hồ sơ qua internet thất bại ", MessageState.KEY_INVALID);
                         return;
                     }
@@ -849,7 +849,7 @@ namespace ValvaRo
             }
             catch (Exception exc)
             {
-                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                 throw exc;
             }
         }
@@ -882,7 +882,7 @@ namespace ValvaRo
                 string ID = string.Empty;
                 string SigningTime = null;
 
-                X509Certificate xCert = global::ValvaRo.IVAN.IvanSign.GetX509Cert(certBase64);
+                X509Certificate xCert = IvanSign.GetX509Cert(certBase64);
                 X509Certificate[] certificateChain = new X509Certificate[] { xCert };
 
                 byte[] signedHash = null;
@@ -910,7 +910,7 @@ namespace ValvaRo
                                 XmlDocumentInput.LoadXml(xmlData);
                                 XmlDocumentInput.PreserveWhitespace = true;
 
-                                signedHash = global::ValvaRo.IVAN.IvanSign.CreateDigest(
+                                signedHash = IvanSign.CreateDigest(
                                 XmlDocumentInput,
                                 ref ID,
                                 certificateChain,
@@ -936,14 +936,14 @@ namespace ValvaRo
 
                                     if (signature_temp != null)
                                     {
-                                        signatureValue = global::ValvaRo.IVAN.IvanSign.insertSignature(ID, Convert.ToBase64String(signature_temp));
+                                        signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signature_temp));
                                     }
 
                                 }
 
                                 if (signedHash == null || signatureValue == null)
                                 {
-                                    ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                                    ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                                     OpenErrorStandardStreamOut("Không thể tạo chữ ký số! Vui lòng kiểm tra lại", MessageState.KEY_INVALID);
                                     return;
                                 }
@@ -965,7 +965,7 @@ namespace ValvaRo
                             catch (Exception exc)
                             {
 
-                                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                                 OpenErrorStandardStreamOut("Không thể tạo chữ ký số! Vui lòng kiểm tra lại", MessageState.KEY_INVALID);
                                 return;
                             }
@@ -1012,7 +1012,7 @@ namespace ValvaRo
                                     }
                                     else
                                     {
-                                        ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số xml pdf 3! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                                        ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số xml pdf 3! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                                         OpenErrorStandardStreamOut("Lỗi: Hệ thống lỗi khi ký, vui lòng thử lại", MessageState.KEY_INVALID);
                                         return;
                                     }
@@ -1027,7 +1027,7 @@ namespace ValvaRo
                             }
                             catch (Exception exc)
                             {
-                                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                                 OpenErrorStandardStreamOut("Lỗi kết nối! Hồ sơ lỗi", MessageState.KEY_INVALID);
                                 return;
                             }
@@ -1057,7 +1057,7 @@ namespace ValvaRo
                     signatureValue = null;
                     ID = string.Empty;
 
-                    signedHash = global::ValvaRo.IVAN.IvanSign.CreateDigest(
+                    signedHash = IvanSign.CreateDigest(
                     XmlDocumentInput_2,
                     ref ID,
                     certificateChain,
@@ -1083,7 +1083,7 @@ namespace ValvaRo
 
                         if (signature_temp != null)
                         {
-                            signatureValue = global::ValvaRo.IVAN.IvanSign.insertSignature(ID, Convert.ToBase64String(signature_temp));
+                            signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signature_temp));
                         }
 
 
@@ -1091,7 +1091,7 @@ namespace ValvaRo
 
                     if (signedHash == null || signatureValue == null)
                     {
-                        ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
+                        ErrorLog.WriteToErrorLog(IvanSign.fileLog, "Không thể tạo chữ ký số! Vui lòng kiểm tra lại", "", "Quoc Bao Add code Start", "");
                         OpenErrorStandardStreamOut("Không thể tạo chữ ký số! Vui lòng kiểm tra lại", MessageState.KEY_INVALID);
                         return;
                     }
@@ -1105,11 +1105,11 @@ namespace ValvaRo
                     //Gui di
                     try
                     {
-                        client.Process("APP_ID_PLACEHOLDER", "", "", "ELK", "BHXH", strMessage, global::ValvaRo.Utils.CompressFile.Compressbyte(signatureValue), ref result);
+                        client.Process("APP_ID_PLACEHOLDER", "", "", "ELK", "BHXH", strMessage, CompressFile.Compressbyte(signatureValue), ref result);
                     }
                     catch (Exception exc)
                     {
-                        ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                        ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                         OpenErrorStandardStreamOut("Lỗi: Gửi hồ sơ qua internet thất bại ", MessageState.KEY_INVALID);
                         return;
                     }
@@ -1132,7 +1132,7 @@ namespace ValvaRo
             }
             catch (Exception exc)
             {
-                ErrorLog.WriteToErrorLog(global::ValvaRo.IVAN.IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
+                ErrorLog.WriteToErrorLog(IvanSign.fileLog, exc.Message, exc.StackTrace, "Quoc Bao Add code Start", "");
                 OpenErrorStandardStreamOut("Lỗi: Gửi hồ sơ qua internet thất bại ", MessageState.KEY_INVALID);
             }
 
@@ -1142,8 +1142,8 @@ namespace ValvaRo
         {
             try
             {
-                var stringVersion = System.IO.File.ReadAllText(Application.StartupPath + @"\" + ValvaRo.Utils.CONST.LocalVersionApp);
-                var deserializeObject = JsonConvert.DeserializeObject<IVAN.VersionApp>(stringVersion);
+                var stringVersion = File.ReadAllText(Application.StartupPath + @"\" + CONST.LocalVersionApp);
+                var deserializeObject = JsonConvert.DeserializeObject<VersionApp>(stringVersion);
                 if (deserializeObject != null)
                 {
                     version = deserializeObject.vrsTool ?? "";

@@ -94,7 +94,7 @@ namespace Core.SignServer.Common
             XmlDocument xDocTemp = new XmlDocument();
             // Depends on the ASP.NET hosting environment; outside a hosted app the physical path
             // is not set.
-            string path = System.IO.Path.Combine(HostingEnvironment.ApplicationPhysicalPath, @"XMLTemplates/DocumentSigningXMLObject.xml");
+            string path = Path.Combine(HostingEnvironment.ApplicationPhysicalPath, @"XMLTemplates/DocumentSigningXMLObject.xml");
             xDocTemp.Load(path);
 
             // The template is a format string: {0} is the signature ID, {1} the hash algorithm,
@@ -148,7 +148,7 @@ namespace Core.SignServer.Common
             using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
             using (BinaryReader reader = new BinaryReader(fs))
             {
-                System.IO.FileInfo fileInfo = new System.IO.FileInfo(fileName);
+                FileInfo fileInfo = new FileInfo(fileName);
                 long fileSize = fileInfo.Length;
                 fileBuffer = reader.ReadBytes((int)fileSize);
             }

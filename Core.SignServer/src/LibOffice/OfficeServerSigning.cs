@@ -36,7 +36,7 @@ namespace Core.SignServer.LibOffice
             {
                 // Filled by the recursive walk below; a part appears once even when several
                 // relationships reach it.
-                List<System.Uri> partsToSign = new List<Uri>();
+                List<Uri> partsToSign = new List<Uri>();
 
                 List<PackageRelationshipSelector> relationshipsToSign = new List<PackageRelationshipSelector>();
 

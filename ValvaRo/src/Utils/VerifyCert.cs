@@ -6,7 +6,7 @@ namespace ValvaRo.Utils
     internal class VerifyCert
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static VerifyCert.CertificateStatus VerifyCRL(X509Certificate2 _Cert)
+        public static CertificateStatus VerifyCRL(X509Certificate2 _Cert)
         {
             X509Chain x509Chain = new X509Chain();
             x509Chain.ChainPolicy.RevocationFlag = X509RevocationFlag.ExcludeRoot;
@@ -40,21 +40,21 @@ namespace ValvaRo.Utils
             }
             if (_Cert.Verify() && !flag2)
             {
-                return VerifyCert.CertificateStatus.Good;
+                return CertificateStatus.Good;
             }
             if (chainStatus.Length == 0)
             {
-                return VerifyCert.CertificateStatus.Good;
+                return CertificateStatus.Good;
             }
             if (flag2 || flag3)
             {
-                return VerifyCert.CertificateStatus.Revoked;
+                return CertificateStatus.Revoked;
             }
             if (flag4)
             {
-                return VerifyCert.CertificateStatus.Unknown;
+                return CertificateStatus.Unknown;
             }
-            return VerifyCert.CertificateStatus.Fail;
+            return CertificateStatus.Fail;
         }
         public enum CertificateStatus
         {
