@@ -57,14 +57,14 @@ namespace ValvaRo
             }
         }
 
-        public int OpenStandardStreamIn(string str1)
+        public int OpenStandardStreamIn(string message)
         {
-            if (string.IsNullOrWhiteSpace(str1))
+            if (string.IsNullOrWhiteSpace(message))
             {
                 return 1; //fail
             }
 
-            if (!str1.Contains(CONST.MessageFromChrome) || !str1.Contains(CONST.ExtensionNonce))
+            if (!message.Contains(CONST.MessageFromChrome) || !message.Contains(CONST.ExtensionNonce))
             {
                 OpenErrorStandardStreamOut("Vui lòng sử dụng Tiện ích mở rộng để mở ứng dụng ký số.", MessageState.KEY_INVALID);
                 return 1;
@@ -74,10 +74,10 @@ namespace ValvaRo
                 string[] removeList = new string[] { "\\" };
                 foreach (var item in removeList)
                 {
-                    str1 = str1.Replace(item, string.Empty);
+                    message = message.Replace(item, string.Empty);
                 }
 
-                JObject obj = JsonConvert.DeserializeObject<JObject>(str1);
+                JObject obj = JsonConvert.DeserializeObject<JObject>(message);
                 string streamMessge = obj[CONST.MessageFromChrome].Value<string>();
 
                 extensionNonce = obj[CONST.ExtensionNonce].Value<string>();
@@ -309,8 +309,8 @@ namespace ValvaRo
                     XmlDocumentInput.LoadXml(xmlData);
                     XmlDocumentInput.PreserveWhitespace = true;
 
-                    string ID = string.Empty;
-                    string SigningTime = null;
+                    string xmlSigned = string.Empty;
+                    string dataTag = null;
 
                     X509Certificate xCert = IvanSign.GetX509Cert(certBase64);
                     X509Certificate[] certificateChain = new X509Certificate[] { xCert };
@@ -332,11 +332,11 @@ namespace ValvaRo
 
                         signedHash = IvanSign.CreateDigest(
                         XmlDocumentInput,
-                        ref ID,
+                        ref xmlSigned,
                         certificateChain,
                         GetAlgorithm(certBase64),
                         DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
-                        SigningTime,
+                        dataTag,
                         part[2]);
 
                         if (signedHash != null)
@@ -374,7 +374,7 @@ namespace ValvaRo
 
                     if (signature != null)
                     {
-                        signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signature));
+                        signatureValue = IvanSign.insertSignature(xmlSigned, Convert.ToBase64String(signature));
                     }
 
                     if (signatureValue == null)
@@ -500,8 +500,8 @@ namespace ValvaRo
                 object[] result = null;
 
                 //tạo chữ ký số
-                string ID = string.Empty;
-                string SigningTime = null;
+                string xmlSigned = string.Empty;
+                string dataTag = null;
 
                 X509Certificate xCert = IvanSign.GetX509Cert(certBase64);
                 X509Certificate[] certificateChain = new X509Certificate[] { xCert };
@@ -510,7 +510,7 @@ namespace ValvaRo
                 byte[] signatureValue = null;
 
                 //hỗ trợ ký pdf        
-                string Xml_Path = "";                
+                string filePath = "";                
 
                 foreach (JToken s in hashValue.Children())
                 {
@@ -545,11 +545,11 @@ namespace ValvaRo
 
                                     signedHash = IvanSign.CreateDigest(
                                     XmlDocumentInput,
-                                    ref ID,
+                                    ref xmlSigned,
                                     certificateChain,
                                     _hashAlgorithmName,
                                     DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
-                                    SigningTime,
+                                    dataTag,
                                     xmlKhai.NodeSign);
                                     if (signedHash != null)
                                     {
@@ -587,7 +587,7 @@ namespace ValvaRo
 
                                 if (signatureXml != null)
                                 {
-                                    signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signatureXml));
+                                    signatureValue = IvanSign.insertSignature(xmlSigned, Convert.ToBase64String(signatureXml));
                                 }
 
                                 if (signatureValue == null)
@@ -627,7 +627,7 @@ namespace ValvaRo
                             try
                             {
                                 //call api
-                                Xml_Path = savePath + string.Format(@"{0}{1}{2}.pdf", "ChungTu_", timeAsString, Guid.NewGuid().ToString());
+                                filePath = savePath + string.Format(@"{0}{1}{2}.pdf", "ChungTu_", timeAsString, Guid.NewGuid().ToString());
 
                                 ChungTuDinhKem pdfCTKemData = new ChungTuDinhKem();
                                 pdfCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
@@ -636,14 +636,14 @@ namespace ValvaRo
 
                                 if (!string.IsNullOrEmpty(dataApi_Pdf))
                                 {
-                                    File.WriteAllBytes(Xml_Path, Convert.FromBase64String(dataApi_Pdf));
-                                    if (File.Exists(Xml_Path))
+                                    File.WriteAllBytes(filePath, Convert.FromBase64String(dataApi_Pdf));
+                                    if (File.Exists(filePath))
                                     {
-                                        PdfSigner.SignDefaultLocation(Xml_Path, certificate, pdfCTKemData.MaSoThue, pdfCTKemData.TenCongTy);
+                                        PdfSigner.SignDefaultLocation(filePath, certificate, pdfCTKemData.MaSoThue, pdfCTKemData.TenCongTy);
 
-                                        if (File.Exists(Xml_Path))
+                                        if (File.Exists(filePath))
                                         {
-                                            var signatureValue_pdf = File.ReadAllBytes(Xml_Path);
+                                            var signatureValue_pdf = File.ReadAllBytes(filePath);
                                             string returnPdfDataBase64Encode = Convert.ToBase64String(signatureValue_pdf);
 
                                             var itemBaoHiemDienTu_pdf = new BaoHiemDienTuThongTinHoSoFileToKhai();
@@ -651,7 +651,7 @@ namespace ValvaRo
                                             itemBaoHiemDienTu_pdf.LoaiFile = pdfCTKemData.LoaiFile;
                                             itemBaoHiemDienTu_pdf.MaToKhai = pdfCTKemData.MaToKhai;
                                             itemBaoHiemDienTu_pdf.MoTaToKhai = pdfCTKemData.TenToKhai;
-                                            itemBaoHiemDienTu_pdf.TenFile = Path.GetFileName(Xml_Path);
+                                            itemBaoHiemDienTu_pdf.TenFile = Path.GetFileName(filePath);
                                             itemBaoHiemDienTu_pdf.DoDaiFile = signatureValue_pdf.Length.ToString();
                                             itemBaoHiemDienTu_pdf.NoiDungFile = returnPdfDataBase64Encode;
 
@@ -691,18 +691,18 @@ namespace ValvaRo
                         case "Office":
                             ChungTuDinhKem officeCTKemData = new ChungTuDinhKem();
                             officeCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
-                            Xml_Path = savePath + string.Format(@"{0}{1}{2}.{3}", "ChungTu_", timeAsString, Guid.NewGuid().ToString(), officeCTKemData.LoaiFile);
+                            filePath = savePath + string.Format(@"{0}{1}{2}.{3}", "ChungTu_", timeAsString, Guid.NewGuid().ToString(), officeCTKemData.LoaiFile);
 
                             var dataApi_Office = RestSharpAPI.CallAPIUsingRestSharp(officeCTKemData.BaseUrl, officeCTKemData.Resource, officeCTKemData.Token, officeCTKemData.DuongDan, Method.POST);
                             if (!string.IsNullOrEmpty(dataApi_Office))
                             {
-                                File.WriteAllBytes(Xml_Path, Convert.FromBase64String(dataApi_Office));
-                                bool rs_Office = OfficeSinger.SignOfficeDocument(Xml_Path, certificate, DateTime.Now);
+                                File.WriteAllBytes(filePath, Convert.FromBase64String(dataApi_Office));
+                                bool rs_Office = OfficeSinger.SignOfficeDocument(filePath, certificate, DateTime.Now);
                                 if (rs_Office)
                                 {
-                                    if (File.Exists(Xml_Path))
+                                    if (File.Exists(filePath))
                                     {
-                                        var signatureValue_Doc = File.ReadAllBytes(Xml_Path);
+                                        var signatureValue_Doc = File.ReadAllBytes(filePath);
                                         string returnOfficeDataBase64Encode = Convert.ToBase64String(signatureValue_Doc);
 
                                         var itemBaoHiemDienTu_Doc = new BaoHiemDienTuThongTinHoSoFileToKhai();
@@ -710,7 +710,7 @@ namespace ValvaRo
                                         itemBaoHiemDienTu_Doc.LoaiFile = officeCTKemData.LoaiFile;
                                         itemBaoHiemDienTu_Doc.MaToKhai = officeCTKemData.MaToKhai;
                                         itemBaoHiemDienTu_Doc.MoTaToKhai = officeCTKemData.TenToKhai;
-                                        itemBaoHiemDienTu_Doc.TenFile = Path.GetFileName(Xml_Path);
+                                        itemBaoHiemDienTu_Doc.TenFile = Path.GetFileName(filePath);
                                         itemBaoHiemDienTu_Doc.DoDaiFile = signatureValue_Doc.Length.ToString();
                                         itemBaoHiemDienTu_Doc.NoiDungFile = returnOfficeDataBase64Encode;
 
@@ -753,18 +753,18 @@ namespace ValvaRo
 
                     signedHash = null;
                     signatureValue = null;
-                    ID = string.Empty;
+                    xmlSigned = string.Empty;
                     byte[] signature = null;
 
                     try
                     {
                         signedHash = IvanSign.CreateDigest(
                         XmlDocumentInput_2,
-                        ref ID,
+                        ref xmlSigned,
                         certificateChain,
                         _hashAlgorithmName,
                         DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
-                        SigningTime,
+                        dataTag,
                         ttToChuc.node_ky);
 
                         if (signedHash != null)
@@ -804,7 +804,7 @@ namespace ValvaRo
 
                     if (signature != null)
                     {
-                        signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signature));
+                        signatureValue = IvanSign.insertSignature(xmlSigned, Convert.ToBase64String(signature));
                     }
 
                     if (signatureValue == null)
@@ -879,8 +879,8 @@ namespace ValvaRo
                 object[] result = null;
 
                 //tạo chữ ký số
-                string ID = string.Empty;
-                string SigningTime = null;
+                string xmlSigned = string.Empty;
+                string dataTag = null;
 
                 X509Certificate xCert = IvanSign.GetX509Cert(certBase64);
                 X509Certificate[] certificateChain = new X509Certificate[] { xCert };
@@ -888,7 +888,7 @@ namespace ValvaRo
                 byte[] signedHash = null;
                 byte[] signatureValue = null;
 
-                string Xml_Path = "";
+                string filePath = "";
 
                 foreach (JToken s in hashValue.Children())
                 {
@@ -912,11 +912,11 @@ namespace ValvaRo
 
                                 signedHash = IvanSign.CreateDigest(
                                 XmlDocumentInput,
-                                ref ID,
+                                ref xmlSigned,
                                 certificateChain,
                                 GetAlgorithm(certBase64),
                                 DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
-                                SigningTime,
+                                dataTag,
                                 xmlKhai.NodeSign);
 
                                 if (signedHash != null)
@@ -936,7 +936,7 @@ namespace ValvaRo
 
                                     if (signature_temp != null)
                                     {
-                                        signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signature_temp));
+                                        signatureValue = IvanSign.insertSignature(xmlSigned, Convert.ToBase64String(signature_temp));
                                     }
 
                                 }
@@ -977,7 +977,7 @@ namespace ValvaRo
                             try
                             {
 
-                                Xml_Path = savePath + string.Format(@"{0}{1}{2}.pdf", "ChungTu_", timeAsString, Guid.NewGuid().ToString());
+                                filePath = savePath + string.Format(@"{0}{1}{2}.pdf", "ChungTu_", timeAsString, Guid.NewGuid().ToString());
 
                                 ChungTuDinhKem pdfCTKemData = new ChungTuDinhKem();
                                 pdfCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
@@ -986,15 +986,15 @@ namespace ValvaRo
 
                                 if (!string.IsNullOrEmpty(dataApi_Pdf))
                                 {
-                                    File.WriteAllBytes(Xml_Path, Convert.FromBase64String(dataApi_Pdf));
+                                    File.WriteAllBytes(filePath, Convert.FromBase64String(dataApi_Pdf));
 
-                                    if (File.Exists(Xml_Path))
+                                    if (File.Exists(filePath))
                                     {
-                                        PdfSigner.SignDefaultLocation(Xml_Path, certificate, pdfCTKemData.MaSoThue, pdfCTKemData.TenCongTy);
+                                        PdfSigner.SignDefaultLocation(filePath, certificate, pdfCTKemData.MaSoThue, pdfCTKemData.TenCongTy);
 
-                                        if (File.Exists(Xml_Path))
+                                        if (File.Exists(filePath))
                                         {
-                                            var signatureValue_pdf = File.ReadAllBytes(Xml_Path);
+                                            var signatureValue_pdf = File.ReadAllBytes(filePath);
                                             string returnPdfDataBase64Encode = Convert.ToBase64String(signatureValue_pdf);
 
                                             var itemBaoHiemDienTu_pdf = new BaoHiemDienTuThongTinHoSoFileToKhai();
@@ -1002,7 +1002,7 @@ namespace ValvaRo
                                             itemBaoHiemDienTu_pdf.LoaiFile = pdfCTKemData.LoaiFile;
                                             itemBaoHiemDienTu_pdf.MaToKhai = pdfCTKemData.MaToKhai;
                                             itemBaoHiemDienTu_pdf.MoTaToKhai = pdfCTKemData.TenToKhai;
-                                            itemBaoHiemDienTu_pdf.TenFile = Path.GetFileName(Xml_Path);
+                                            itemBaoHiemDienTu_pdf.TenFile = Path.GetFileName(filePath);
                                             itemBaoHiemDienTu_pdf.DoDaiFile = signatureValue_pdf.Length.ToString();
                                             itemBaoHiemDienTu_pdf.NoiDungFile = returnPdfDataBase64Encode;
 
@@ -1055,15 +1055,15 @@ namespace ValvaRo
 
                     signedHash = null;
                     signatureValue = null;
-                    ID = string.Empty;
+                    xmlSigned = string.Empty;
 
                     signedHash = IvanSign.CreateDigest(
                     XmlDocumentInput_2,
-                    ref ID,
+                    ref xmlSigned,
                     certificateChain,
                     GetAlgorithm(certBase64),
                     DateTime.Now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss"),
-                    SigningTime,
+                    dataTag,
                     noidungDKLD.node_ky);
 
                     if (signedHash != null)
@@ -1083,7 +1083,7 @@ namespace ValvaRo
 
                         if (signature_temp != null)
                         {
-                            signatureValue = IvanSign.insertSignature(ID, Convert.ToBase64String(signature_temp));
+                            signatureValue = IvanSign.insertSignature(xmlSigned, Convert.ToBase64String(signature_temp));
                         }
 
 
