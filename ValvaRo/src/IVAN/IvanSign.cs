@@ -50,10 +50,10 @@ namespace ValvaRo.IVAN
                 if (node == null)
                 {
                     node = document.CreateNode(XmlNodeType.Element, nodeKy, null);
-                    // If nodeStart itself is missing, z is null and the append throws into the
-                    // catch.
-                    XmlNode z = document.SelectSingleNode(nodeStart);
-                    z.AppendChild(node);
+                    // If nodeStart itself is missing, startNode is null and the append throws into
+                    // the catch.
+                    XmlNode startNode = document.SelectSingleNode(nodeStart);
+                    startNode.AppendChild(node);
                 }
 
                 SignedXml signedXml = new SignedXml(document);
@@ -83,15 +83,15 @@ namespace ValvaRo.IVAN
                 SigningTime = document.CreateElement("SigningTime");
                 SigningTime.SetAttribute("Id", sigIdProperty);
                 DataObject dataObject = new DataObject();
-                XmlElement t = document.CreateElement("SigningTime", CONST.OID_XMLDSIG);
+                XmlElement signingTimeValue = document.CreateElement("SigningTime", CONST.OID_XMLDSIG);
                 // Universal time in sortable form, for example 2024-01-02T03:04:05, with no zone
                 // suffix.
-                t.InnerText = DateTime.Now.ToUniversalTime().ToString("s");
-                XmlElement og = document.CreateElement("QualifyingProperty");
-                og.SetAttribute("Target", "#" + sigId);
-                og.AppendChild(t);
+                signingTimeValue.InnerText = DateTime.Now.ToUniversalTime().ToString("s");
+                XmlElement qualifyingProperty = document.CreateElement("QualifyingProperty");
+                qualifyingProperty.SetAttribute("Target", "#" + sigId);
+                qualifyingProperty.AppendChild(signingTimeValue);
 
-                SigningTime.AppendChild(og);
+                SigningTime.AppendChild(qualifyingProperty);
                 dataObject.Data = SigningTime.SelectNodes(".");
                 XMLSignature.AddObject(dataObject);
                 signedXml.ComputeSignature();
@@ -339,10 +339,10 @@ namespace ValvaRo.IVAN
             XmlDsigC14NTransform c14nTransform = new XmlDsigC14NTransform();
             c14nTransform.LoadInput(temp);
 
-            String sString = new StreamReader((Stream)c14nTransform.GetOutput(
+            String canonicalXml = new StreamReader((Stream)c14nTransform.GetOutput(
             typeof(Stream))).ReadToEnd();
 
-            byte[] result = encodeData(Encoding.UTF8.GetBytes(sString), digestAlgorithm);
+            byte[] result = encodeData(Encoding.UTF8.GetBytes(canonicalXml), digestAlgorithm);
             return result;
         }
 

@@ -84,9 +84,9 @@ namespace ValvaRo.IVAN
                 keyInfo.AddClause(keyInfoCls);
             }
 
-            KeyInfoX509Data cardAsPerXDAndSecdocs = new KeyInfoX509Data(certificate);
-            cardAsPerXDAndSecdocs.AddSubjectName(certificate.Subject);
-            keyInfo.AddClause(cardAsPerXDAndSecdocs);
+            KeyInfoX509Data keyInfoX509Data = new KeyInfoX509Data(certificate);
+            keyInfoX509Data.AddSubjectName(certificate.Subject);
+            keyInfo.AddClause(keyInfoX509Data);
             signedXml.KeyInfo = keyInfo;
         }
 

@@ -16,29 +16,29 @@ namespace ValvaRo.Utils
             x509Chain.Build(_Cert);
             X509Store x509Store = new X509Store(StoreName.Disallowed, StoreLocation.CurrentUser);
             x509Store.Open(OpenFlags.ReadWrite);
-            bool flag2 = x509Store.Certificates.Contains(_Cert);
+            bool isDisallowed = x509Store.Certificates.Contains(_Cert);
             x509Store.Close();
-            bool flag3 = false;
-            bool flag4 = false;
+            bool isRevoked = false;
+            bool isStatusUnknown = false;
             X509ChainStatus[] chainStatus = x509Chain.ChainStatus;
             for (int i = 0; i < chainStatus.Length; i++)
             {
                 X509ChainStatus x509ChainStatus = chainStatus[i];
                 if (x509ChainStatus.Status == X509ChainStatusFlags.Revoked)
                 {
-                    flag3 = true;
+                    isRevoked = true;
                     break;
                 }
                 else
                 {
                     if (x509ChainStatus.Status == X509ChainStatusFlags.Cyclic || x509ChainStatus.Status == X509ChainStatusFlags.RevocationStatusUnknown)
                     {
-                        flag4 = true;
+                        isStatusUnknown = true;
                         break;
                     }
                 }
             }
-            if (_Cert.Verify() && !flag2)
+            if (_Cert.Verify() && !isDisallowed)
             {
                 return CertificateStatus.Good;
             }
@@ -46,11 +46,11 @@ namespace ValvaRo.Utils
             {
                 return CertificateStatus.Good;
             }
-            if (flag2 || flag3)
+            if (isDisallowed || isRevoked)
             {
                 return CertificateStatus.Revoked;
             }
-            if (flag4)
+            if (isStatusUnknown)
             {
                 return CertificateStatus.Unknown;
             }
