@@ -521,8 +521,7 @@ namespace ValvaRo
                         //Ký XML
                         case "Xml":
 
-                            XmlToKhai xmlKhai = new XmlToKhai();
-                            xmlKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
+                            XmlToKhai xmlKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
 
                             var dataApi = RestSharpAPI.CallAPIUsingRestSharp(xmlKhai.BaseUrl, xmlKhai.Resource, xmlKhai.Token, xmlKhai.DuongDan, Method.POST);
 
@@ -629,8 +628,7 @@ namespace ValvaRo
                                 //call api
                                 filePath = savePath + string.Format(@"{0}{1}{2}.pdf", "ChungTu_", timeAsString, Guid.NewGuid().ToString());
 
-                                ChungTuDinhKem pdfCTKemData = new ChungTuDinhKem();
-                                pdfCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
+                                ChungTuDinhKem pdfCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
 
                                 var dataApi_Pdf = RestSharpAPI.CallAPIUsingRestSharp(pdfCTKemData.BaseUrl, pdfCTKemData.Resource, pdfCTKemData.Token, pdfCTKemData.DuongDan, Method.POST);
 
@@ -689,8 +687,7 @@ namespace ValvaRo
                             break;
 
                         case "Office":
-                            ChungTuDinhKem officeCTKemData = new ChungTuDinhKem();
-                            officeCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
+                            ChungTuDinhKem officeCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
                             filePath = savePath + string.Format(@"{0}{1}{2}.{3}", "ChungTu_", timeAsString, Guid.NewGuid().ToString(), officeCTKemData.LoaiFile);
 
                             var dataApi_Office = RestSharpAPI.CallAPIUsingRestSharp(officeCTKemData.BaseUrl, officeCTKemData.Resource, officeCTKemData.Token, officeCTKemData.DuongDan, Method.POST);
@@ -900,8 +897,7 @@ namespace ValvaRo
                         case "Xml":
                             try
                             {
-                                XmlToKhai xmlKhai = new XmlToKhai();
-                                xmlKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
+                                XmlToKhai xmlKhai = JsonConvert.DeserializeObject<XmlToKhai>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
 
                                 XmlDocument XmlDocumentInput = new XmlDocument { PreserveWhitespace = false };
 
@@ -979,8 +975,7 @@ namespace ValvaRo
 
                                 filePath = savePath + string.Format(@"{0}{1}{2}.pdf", "ChungTu_", timeAsString, Guid.NewGuid().ToString());
 
-                                ChungTuDinhKem pdfCTKemData = new ChungTuDinhKem();
-                                pdfCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
+                                ChungTuDinhKem pdfCTKemData = JsonConvert.DeserializeObject<ChungTuDinhKem>(Encoding.UTF8.GetString(Convert.FromBase64String(strSplit[1])));
 
                                 var dataApi_Pdf = RestSharpAPI.CallAPIUsingRestSharp(pdfCTKemData.BaseUrl, pdfCTKemData.Resource, pdfCTKemData.Token, pdfCTKemData.DuongDan, Method.POST);
 

@@ -188,16 +188,14 @@ namespace ValvaRo.IVAN
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static string TaoGiaoDichToKhai(ThongTinToChuc thongTinToChuc)
         {
-            string chuoiChuKy = string.Empty;
             // Three separators in a row leave two empty fields after key.
-            chuoiChuKy += thongTinToChuc.key + SPLIT_CONTENT_MESSAGE_CHAR + SPLIT_CONTENT_MESSAGE_CHAR + SPLIT_CONTENT_MESSAGE_CHAR +
+            return thongTinToChuc.key + SPLIT_CONTENT_MESSAGE_CHAR + SPLIT_CONTENT_MESSAGE_CHAR + SPLIT_CONTENT_MESSAGE_CHAR +
                         thongTinToChuc.ma_thu_tuc + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.ten_thu_tuc + SPLIT_CONTENT_MESSAGE_CHAR +
                         thongTinToChuc.ky_ke_khai + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.ngay_lap + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.so_luong_file + SPLIT_CONTENT_MESSAGE_CHAR +
                         string.Format("{0}_{1}_{2}", "BHXH000", thongTinToChuc.key, thongTinToChuc.ma_thu_tuc) + SPLIT_CONTENT_MESSAGE_CHAR +
                         thongTinToChuc.username + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.to_chuc_id + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.ten_to_chuc
                         + SPLIT_CONTENT_MESSAGE_CHAR + DateTime.Now.ToString() + SPLIT_CONTENT_MESSAGE_CHAR + "Doanh nghiệp" + SPLIT_CONTENT_MESSAGE_CHAR
                         + thongTinToChuc.ma_don_vi + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.tax_code + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.ma_cqql + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.email + SPLIT_CONTENT_MESSAGE_CHAR + thongTinToChuc.group_staff_info;
-            return chuoiChuKy;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -332,7 +330,7 @@ namespace ValvaRo.IVAN
                 foreach (XmlAttribute attribute in parent.Attributes)
                 {
                     // The nearest declaration of a prefix wins, as in the document itself.
-                    if ((attribute.Prefix == "xmlns" || attribute.Name == "xmlns") && !temp.DocumentElement.HasAttribute(attribute.Name))
+                    if ((attribute.Prefix == CONST.XM_XMLNS || attribute.Name == CONST.XM_XMLNS) && !temp.DocumentElement.HasAttribute(attribute.Name))
                         temp.DocumentElement.SetAttribute(attribute.Name, attribute.Value);
                 }
             }
@@ -342,8 +340,7 @@ namespace ValvaRo.IVAN
             String canonicalXml = new StreamReader((Stream)c14nTransform.GetOutput(
             typeof(Stream))).ReadToEnd();
 
-            byte[] result = encodeData(Encoding.UTF8.GetBytes(canonicalXml), digestAlgorithm);
-            return result;
+            return encodeData(Encoding.UTF8.GetBytes(canonicalXml), digestAlgorithm);
         }
 
         /// <summary>
@@ -405,8 +402,7 @@ namespace ValvaRo.IVAN
             try
             {
                 byte[] CertBytes = Convert.FromBase64String(CertStr);
-                X509Certificate x509Cert = new X509Certificate(CertBytes);
-                return x509Cert;
+                return new X509Certificate(CertBytes);
             }
             catch (Exception ex)
             {

@@ -129,9 +129,7 @@ namespace ValvaRo.IVAN
 
             createKeyInfoFactory();
 
-            SignedXml result = getSignature(null);
-
-            return result;
+            return getSignature(null);
         }
 
         /// <summary>
@@ -165,9 +163,7 @@ namespace ValvaRo.IVAN
 
             addSignatureTime(signingTime);
 
-            SignedXml result = getSignature(nodeCKy);
-
-            return result;
+            return getSignature(nodeCKy);
         }
 
         /// <summary>

@@ -72,7 +72,7 @@ namespace ValvaRo.IVAN
             {
                 timerCounter.Enabled = false;
                 timerCounter.Dispose();
-                time2 = time2.AddMilliseconds((double)count);
+                time2 = time2.AddMilliseconds(count);
                 signedTime.Year = (ushort)time2.Year;
                 signedTime.Month = (ushort)time2.Month;
                 signedTime.DayOfWeek = (ushort)time2.DayOfWeek;
