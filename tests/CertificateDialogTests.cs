@@ -5,7 +5,8 @@ using ValvaRo.Utils;
 using Xunit;
 
 /// <summary>
-/// J1 under Xvfb: the test clicks a button of the certificate dialog as a user would (xdotool).
+/// Picking a certificate under Xvfb: the test clicks a button of the certificate dialog as a user
+/// would (xdotool).
 /// </summary>
 public class CertificateDialogTests
 {

@@ -11,7 +11,8 @@ using ValvaRo.Utils;
 using Xunit;
 
 /// <summary>
-/// J6 and J7 with the portal document API and the IVAN gateway stand-ins running on 127.0.0.1.
+/// Signing and sending dossiers (xmlpdf, signclient) with the portal document API and the IVAN
+/// gateway stand-ins running on 127.0.0.1.
 /// </summary>
 public class DossierTests : IDisposable
 {
