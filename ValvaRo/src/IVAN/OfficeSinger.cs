@@ -43,19 +43,18 @@ namespace ValvaRo.IVAN
             timerCounter.Enabled = true;
 
             bool result;
-            DateTime date = signDate;
             SystemTime signedTime = new SystemTime
             {
-                Year = (ushort)date.Year,
-                Month = (ushort)date.Month,
-                DayOfWeek = (ushort)date.DayOfWeek,
-                Day = (ushort)date.Day,
-                Hour = (ushort)date.Hour,
-                Minute = (ushort)date.Minute,
-                Second = (ushort)date.Second,
-                Millisecond = (ushort)date.Millisecond
+                Year = (ushort)signDate.Year,
+                Month = (ushort)signDate.Month,
+                DayOfWeek = (ushort)signDate.DayOfWeek,
+                Day = (ushort)signDate.Day,
+                Hour = (ushort)signDate.Hour,
+                Minute = (ushort)signDate.Minute,
+                Second = (ushort)signDate.Second,
+                Millisecond = (ushort)signDate.Millisecond
             };
-            DateTime time2 = signDate;
+            DateTime adjustedTime = signDate;
             try
             {
                 timerCounter.Start();
@@ -72,14 +71,14 @@ namespace ValvaRo.IVAN
             {
                 timerCounter.Enabled = false;
                 timerCounter.Dispose();
-                time2 = time2.AddMilliseconds(count);
-                signedTime.Year = (ushort)time2.Year;
-                signedTime.Month = (ushort)time2.Month;
-                signedTime.DayOfWeek = (ushort)time2.DayOfWeek;
-                signedTime.Day = (ushort)time2.Day;
-                signedTime.Hour = (ushort)time2.Hour;
-                signedTime.Minute = (ushort)time2.Minute;
-                signedTime.Second = (ushort)time2.Second;
+                adjustedTime = adjustedTime.AddMilliseconds(count);
+                signedTime.Year = (ushort)adjustedTime.Year;
+                signedTime.Month = (ushort)adjustedTime.Month;
+                signedTime.DayOfWeek = (ushort)adjustedTime.DayOfWeek;
+                signedTime.Day = (ushort)adjustedTime.Day;
+                signedTime.Hour = (ushort)adjustedTime.Hour;
+                signedTime.Minute = (ushort)adjustedTime.Minute;
+                signedTime.Second = (ushort)adjustedTime.Second;
                 signedTime.Millisecond = (ushort)currentDateTime.Millisecond;
             }
             return result;
